@@ -22,9 +22,10 @@ public static class ColorHelper
 }
 /// <summary>
 /// Opens a Clay element when constructed. Build configures it, and disposing the returned handle
-/// closes it, so children must be declared in between.
+/// closes it, so children must be declared in between. Disposing an unbuilt box builds and closes
+/// it there.
 /// </summary>
-public class Box
+public class Box : IDisposable
 {
 	public Clay_ElementDeclaration data;
 
@@ -280,6 +281,11 @@ public class Box
 		Clay.ConfigureOpenElement(data);
 		// The handle closes the innermost open element, so dispose it exactly once.
 		return default(ElemHandle);
+	}
+
+	public void Dispose()
+	{
+		Build().Dispose();
 	}
 
 	public (ElemHandle handle, BoxData btnData) BuildClickable()

@@ -665,7 +665,7 @@ public class GlobalUI : MonoBehaviour {
 	/// Writes into the first expired slot; when all three are live it replaces the one that ends
 	/// soonest. Slots are never added or removed.
 	/// </summary>
-	public void TextPopup(string message, float duration) {
+	public void TextPopup(string message, float duration = 3f) {
 		var replaceIdx = 0;
 		var replaceTime = float.MaxValue;
 		for (var i = 0; i < notificationPopups.Length; ++i) {
