@@ -503,6 +503,7 @@ public class Player : MonoBehaviour
             {
                 Debug.Log("player finished!");
                 State.LastRunTime = lastRun;
+                SaveGameSystem.Instance.UpdateGoalFound(level.lastGoal.id.ToGuid());
 
                 currentCompletedReplay = new();
                 currentCompletedReplay.FillReplay(currentReplay, UserManagement.GetUserDisplayName(), level.lastGoal?.name ?? "unknown goal", UserManagement.GetSteamID());
