@@ -191,7 +191,7 @@ public static class SceneBuilder
         effects.SpeedXParticleAngle = AnimationCurve.Linear(0f, 30f, 30f, 90f);
         effectsObject.SetActive(true);
 
-        var flagObject = Make("Flag", new Vector3(4f, 0f, 30f));
+        var flagObject = Make("Flag", new Vector3(3f, 0f, 8f));
         var flag = flagObject.AddComponent<FlagsEffect>();
         flag.Anim = flagObject.AddComponent<Animator>();
         flagObject.SetActive(true);

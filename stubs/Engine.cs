@@ -127,6 +127,9 @@ namespace UnityEngine
             }
         }
 
+        public static T FindAnyObjectByType<T>() where T : Object =>
+            EngineLoop.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<T>().FirstOrDefault(c => !c.destroyed);
+
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
