@@ -22,8 +22,7 @@ public static class ColorHelper
 }
 /// <summary>
 /// Opens a Clay element when constructed. Build configures it, and disposing the returned handle
-/// closes it, so children must be declared in between. Disposing an unbuilt box builds and closes
-/// it there.
+/// closes it, so children must be declared in between.
 /// </summary>
 public class Box : IDisposable
 {
@@ -285,6 +284,7 @@ public class Box : IDisposable
 
 	public void Dispose()
 	{
+		// A box used in a using block without Build is configured and closed here.
 		Build().Dispose();
 	}
 

@@ -88,7 +88,7 @@ namespace Clay_cs
 
     public enum Clay_LayoutAlignmentX { CLAY_ALIGN_X_LEFT, CLAY_ALIGN_X_RIGHT, CLAY_ALIGN_X_CENTER, Left = 0, Right = 1, CenterX = 2 }
 
-    public enum Clay_LayoutAlignmentY { CLAY_ALIGN_Y_TOP, CLAY_ALIGN_Y_BOTTOM, CLAY_ALIGN_Y_CENTER, Top = 0, Bottom = 1, CenterY = 2 }
+    public enum Clay_LayoutAlignmentY { CLAY_ALIGN_Y_TOP, CLAY_ALIGN_Y_BOTTOM, CLAY_ALIGN_Y_CENTER, Top = 0, CenterY = 2 }
 
     public struct Clay_ChildAlignment
     {

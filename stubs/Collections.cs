@@ -55,7 +55,7 @@ namespace Unity.Collections
         public void Dispose() => items = null;
     }
 
-    public struct NativeList<T> : IDisposable where T : struct
+    public struct NativeList<T> where T : struct
     {
         sealed class Store
         {
@@ -91,8 +91,6 @@ namespace Unity.Collections
         /// A view of the same items, valid until the list grows.
         /// </summary>
         public NativeArray<T> AsArray() => new NativeArray<T>(store.items, store.count);
-
-        public void Dispose() { }
     }
 
     /// <summary>

@@ -53,8 +53,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
-
         /// <summary>
         /// Clones the original's object with its children and components; references among them
         /// point at the clones, and each renderer gets copies of its materials.
@@ -143,7 +141,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+        public string tag => gameObject.tag;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
@@ -187,7 +185,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public Scene scene => transform.root.gameObject.ownScene;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -304,12 +301,10 @@ namespace UnityEngine
         internal static double levelLoadTime;
 
         public static float time => (float)now;
-        public static float fixedTime => (float)fixedNow;
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static float timeSinceLevelLoad => (float)(now - levelLoadTime);
-        public static int frameCount { get; internal set; }
     }
 
     public static class Application
@@ -373,7 +368,7 @@ namespace UnityEngine
 
         public float speed { get; set; } = 1f;
         public List<AnimationEvent> events = new List<AnimationEvent>();
-        public float time;
+        float time;
 
         public static int StringToHash(string name)
         {
@@ -498,7 +493,6 @@ namespace UnityEngine
             SendAll("LateUpdate");
             SendAll("OnGUI");
             World.DefaultGameObjectInjectionWorld?.Update();
-            Time.frameCount++;
         }
 
         /// <summary>
@@ -518,7 +512,6 @@ namespace UnityEngine
             Time.now = Time.fixedNow = Time.levelLoadTime = 0;
             Time.deltaTime = 0f;
             Time.timeScale = 1f;
-            Time.frameCount = 0;
             quitRequested = false;
         }
 

@@ -1,7 +1,6 @@
 // Stand-in for Unity's Input System package (UnityEngine.InputSystem): action assets, maps and
 // actions, the keyboard's F3 and F4 keys and the mouse. Members marked "host" are how the example
 // plays the devices: it sets an action's value, holds a key, moves the mouse.
-using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
 
@@ -11,12 +10,7 @@ namespace UnityEngine.InputSystem
     {
         readonly List<InputActionMap> maps = new List<InputActionMap>();
 
-        public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
-        {
-            var map = maps.Find(m => m.name == nameOrId);
-            if (map == null && throwIfNotFound) throw new ArgumentException($"No action map '{nameOrId}'");
-            return map;
-        }
+        public InputActionMap FindActionMap(string nameOrId) => maps.Find(m => m.name == nameOrId);
 
         public InputActionMap AddActionMap(string name)
         {
@@ -35,12 +29,7 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public bool enabled { get; private set; }
 
-        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
-        {
-            var action = actions.Find(a => a.name == actionNameOrId);
-            if (action == null && throwIfNotFound) throw new ArgumentException($"No action '{actionNameOrId}'");
-            return action;
-        }
+        public InputAction FindAction(string actionNameOrId) => actions.Find(a => a.name == actionNameOrId);
 
         public InputAction AddAction(string name)
         {

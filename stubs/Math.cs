@@ -36,9 +36,7 @@ namespace UnityEngine
         public float magnitude => Mathf.Sqrt(x * x + y * y);
 
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
@@ -78,7 +76,6 @@ namespace UnityEngine
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => Mathf.Sqrt(sqrMagnitude);
@@ -169,8 +166,6 @@ namespace UnityEngine
             var yAxis = Vector3.Cross(zAxis, xAxis);
             return FromAxes(xAxis, yAxis, zAxis);
         }
-
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         static Quaternion FromAxes(Vector3 xa, Vector3 ya, Vector3 za)
         {
@@ -265,7 +260,6 @@ namespace UnityEngine
         public static Color blueViolet => new Color(0.541f, 0.169f, 0.886f);
         public static Color brown => new Color(0.647f, 0.165f, 0.165f);
 
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public struct Rect
@@ -310,7 +304,6 @@ namespace Unity.Mathematics
 
         public float2(float x, float y) { this.x = x; this.y = y; }
 
-        public static implicit operator float2(Vector2 v) => new float2(v.x, v.y);
         public static implicit operator Vector2(float2 v) => new Vector2(v.x, v.y);
     }
 

@@ -46,7 +46,6 @@ namespace UnityEngine
         public Vector3 point;
         public Vector3 normal;
         public float distance;
-        public Collider collider;
     }
 
     public class Collision
@@ -57,7 +56,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool isTrigger;
-        public bool enabled = true;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
@@ -77,7 +75,6 @@ namespace UnityEngine
         internal Vector3 pendingAngular;
 
         public float mass = 1f;
-        public bool useGravity = true;
         public bool isKinematic;
         public float linearDamping;
         public float angularDamping = 0.05f;
@@ -145,17 +142,16 @@ namespace UnityEngine
         static readonly HashSet<Rigidbody> touching = new HashSet<Rigidbody>();
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers { get; set; } = true;
 
         static IEnumerable<T> Active<T>() where T : Component =>
             EngineLoop.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>()).Where(c => !c.destroyed).ToList();
 
-        static IEnumerable<Collider> Colliders() => Active<Collider>().Where(c => c.enabled);
+        static IEnumerable<Collider> Colliders() => Active<Collider>();
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
-            bool hitTriggers = queryTriggerInteraction == QueryTriggerInteraction.Collide || (queryTriggerInteraction == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool hitTriggers = queryTriggerInteraction != QueryTriggerInteraction.Ignore;
             var dir = direction.normalized;
             bool found = false;
             foreach (var collider in Colliders())
@@ -164,7 +160,7 @@ namespace UnityEngine
                 if (RayBox(origin, dir, collider.bounds, out float distance, out var normal) && distance <= maxDistance && (!found || distance < hitInfo.distance))
                 {
                     found = true;
-                    hitInfo = new RaycastHit { point = origin + dir * distance, normal = normal, distance = distance, collider = collider };
+                    hitInfo = new RaycastHit { point = origin + dir * distance, normal = normal, distance = distance };
                 }
             }
             return found;
@@ -219,7 +215,7 @@ namespace UnityEngine
             {
                 if (!body.isKinematic)
                 {
-                    var v = body.linearVelocity + body.pendingVelocity + (body.useGravity ? gravity * dt : Vector3.zero);
+                    var v = body.linearVelocity + body.pendingVelocity + gravity * dt;
                     var w = body.angularVelocity + body.pendingAngular;
                     body.linearVelocity = v * Math.Max(0f, 1f - dt * body.linearDamping);
                     body.angularVelocity = Freeze(body, w * Math.Max(0f, 1f - dt * body.angularDamping));
@@ -292,7 +288,7 @@ namespace UnityEngine
                 float lift = 0f;
                 foreach (var body in group)
                 {
-                    foreach (var own in body.gameObject.components.OfType<Collider>().Where(c => c.enabled && !c.isTrigger))
+                    foreach (var own in body.gameObject.components.OfType<Collider>().Where(c => !c.isTrigger))
                     {
                         foreach (var other in ground.Where(g => g.bounds.Intersects(own.bounds)))
                         {

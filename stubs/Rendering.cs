@@ -46,7 +46,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => floats[name] = value;
         public float GetFloat(string name) => floats.TryGetValue(name, out var value) ? value : 0f;
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out var value) ? value : default;
     }
 
     /// <summary>
@@ -83,24 +82,8 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public int[] triangles { get; set; } = new int[0];
-        public Bounds bounds { get; private set; }
 
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0)
-            {
-                bounds = default;
-                return;
-            }
-            var min = vertices[0];
-            var max = vertices[0];
-            foreach (var v in vertices)
-            {
-                min = new Vector3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
-                max = new Vector3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
-            }
-            bounds = new Bounds((min + max) * 0.5f, max - min);
-        }
+        public void RecalculateBounds() { }
 
         public static MeshDataArray AllocateWritableMeshData(int meshCount) => new MeshDataArray(meshCount);
 
@@ -396,13 +379,10 @@ namespace UnityEngine.VFX
         readonly Dictionary<string, Vector3> vectors = new Dictionary<string, Vector3>();
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
 
-        public int playCount { get; private set; }
-
         public void SetVector3(string name, Vector3 value) => vectors[name] = value;
         public Vector3 GetVector3(string name) => vectors.TryGetValue(name, out var value) ? value : default;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var value) ? value : 0f;
-        public void Play() => playCount++;
+        public void Play() { }
     }
 }
 

@@ -42,8 +42,9 @@ public class JobTests : GameTest
         Click("Two Frames");
         Assert.Equal(2, QualitySettings.vSyncCount);
         Click("Save");
-        var file = Path.Combine(Folder, "config", "Stormrunner", "settings.json");
-        for (int i = 0; i < 100 && !File.Exists(file); i++) System.Threading.Thread.Sleep(20);
+        bool Saved() { lock (Logs) return Logs.Contains("Saved settings successfully!"); }
+        for (int i = 0; i < 100 && !Saved(); i++) System.Threading.Thread.Sleep(20);
+        Assert.True(File.Exists(Path.Combine(Folder, "config", "Stormrunner", "settings.json")));
 
         QualitySettings.vSyncCount = 1;
         Restart();
@@ -84,10 +85,12 @@ public class JobTests : GameTest
         Assert.True(player.IsFrontOnGround && player.IsRearOnGround);
         Assert.True(wheelOffset == player.FrontWheel.position - player.Body.position);
         Assert.True(player.SpeedRTCP.GetValue(player.Body.gameObject) > 5f);
+        Assert.True(player.RpmRTCP.GetValue(player.Body.gameObject) > 0f);
         Assert.True(player.trackMeshFilterBack.mesh.vertices.Length > 4);
 
         Do("hold Turn 1\nwait 0.3\nrelease Turn\nhold Accel -1\nwait 1.6\nrelease Accel");
         Assert.True(player.Body.transform.forward.x > 0.05f);
+        Assert.True(player.CharacterAnimator.GetFloat("LeanL") + player.CharacterAnimator.GetFloat("LeanR") > 0f);
         Assert.True(Vector3.Dot(player.Body.linearVelocity, player.Body.transform.forward) < -2f);
 
         Do("wait 0.2\nhold Jump\nwait 0.3");
