@@ -14,7 +14,8 @@ public class JobTests : GameTest
     public void MainMenuShowsItsButtonsAndCountsAndTakesNavigationAndClicks()
     {
         var screen = Do("wait 0.2\nscreen");
-        foreach (var text in new[] { "Stormrunner", "Play", "Settings", "Quit", "Goals: 0/6", "Recordings: 0/2" }) Assert.Contains($"  {text}\n", screen);
+        foreach (var text in new[] { "Play", "Settings", "Quit", "Goals: 0/6", "Recordings: 0/2" }) Assert.Contains($"  {text}\n", screen);
+        Assert.Matches(@"^ +960 +50  \w+\n", screen.Split('\n', 2)[1]);
         Assert.Contains("selected: Play", screen);
 
         Assert.Contains("selected: Settings", Do("press Navigate 0 -1\nscreen"));
@@ -44,7 +45,7 @@ public class JobTests : GameTest
         Click("Save");
         bool Saved() { lock (Logs) return Logs.Contains("Saved settings successfully!"); }
         for (int i = 0; i < 100 && !Saved(); i++) System.Threading.Thread.Sleep(20);
-        Assert.True(File.Exists(Path.Combine(Folder, "config", "Stormrunner", "settings.json")));
+        Assert.True(File.Exists(GlobalSettings.GetSettingsPath()));
 
         QualitySettings.vSyncCount = 1;
         Restart();
@@ -138,7 +139,7 @@ public class JobTests : GameTest
         Assert.True(player.currentLevel.isCompleted);
         Assert.Contains("  Goal North\n", screen);
         Assert.Contains($"  {player.State.LastRunTime:F3}\n", screen);
-        var replays = Directory.GetFiles(Path.Combine(Folder, "Documents", "Stormrunner", "UserFiles", "replays"));
+        var replays = Directory.GetFiles(Path.Combine(FileManagement.GetUserFilesDir(), "replays"));
         Assert.Matches($"replay-level4-{player.currentCompletedReplay.FrameCount}-.*\\.json$", Assert.Single(replays));
 
         Do("press Menu");
