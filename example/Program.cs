@@ -26,7 +26,7 @@ public class Host : IDisposable
 
     public void Dispose() => EngineLoop.End();
 
-    public void Frames(int count)
+    void Frames(int count)
     {
         for (int i = 0; i < count && !Quit; i++) EngineLoop.RunFrame(FrameTime);
     }
@@ -91,7 +91,7 @@ public class Host : IDisposable
     /// Each text on screen at its centre (the coordinates that mouse takes), then the text inside
     /// the selected element.
     /// </summary>
-    public string ScreenText()
+    string ScreenText()
     {
         var ui = ClayUI.instance;
         var text = new StringBuilder($"--- screen at {Time.time:F2}s\n");

@@ -18,12 +18,12 @@ public static class SceneBuilder
     public const string Bootstrap = "Bootstrap";
     public const string MainMenu = "MainMenu";
     public const string Level = "Level";
-    public const string GameplayMap = "Gameplay";
-    public const string LeaderboardMap = "Leaderboard";
-    public const int GroundLayer = 6;
+    const string GameplayMap = "Gameplay";
+    const string LeaderboardMap = "Leaderboard";
+    const int GroundLayer = 6;
 
     public static readonly string[] ActionMaps = { "UI", GameplayMap, LeaderboardMap };
-    public static readonly Guid LevelId = new Guid("6f1c2a8e-3b7d-4c55-9e0a-1d2f3a4b5c6d");
+    static readonly Guid LevelId = new Guid("6f1c2a8e-3b7d-4c55-9e0a-1d2f3a4b5c6d");
 
     public static void Register()
     {

@@ -268,9 +268,7 @@ namespace Clay_cs
 
     public struct ClayArenaHandle : IDisposable
     {
-        public uint capacity;
-
-        public void Dispose() => capacity = 0;
+        public void Dispose() { }
     }
 
     public delegate void ClayErrorDelegate(Clay_ErrorData errorData);
@@ -306,7 +304,7 @@ namespace Clay_cs
 
         public static uint MinMemorySize() => 1024 * 1024;
 
-        public static ClayArenaHandle CreateArena(uint capacity) => new ClayArenaHandle { capacity = capacity };
+        public static ClayArenaHandle CreateArena(uint capacity) => new ClayArenaHandle();
 
         public static Clay_Context* Initialize(ClayArenaHandle arena, Clay_Dimensions layoutDimensions, ClayErrorDelegate errorHandler)
         {

@@ -54,12 +54,12 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Clones the original's object with its children and components; references among them
-        /// point at the clones, and each renderer gets copies of its materials.
+        /// Clones an object with its children and components; references among them point at the
+        /// clones, and each renderer gets copies of its materials.
         /// </summary>
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
-            var source = original as GameObject ?? ((Component)(Object)original).gameObject;
+            var source = (GameObject)(Object)original;
             var map = new Dictionary<Object, Object>();
             var clone = CloneTree(source, map);
             clone.name = source.name + "(Clone)";
@@ -80,7 +80,7 @@ namespace UnityEngine
                 }
             }
             clone.SetActive(source.activeSelf);
-            return original is GameObject ? (T)(Object)clone : (T)map[original];
+            return (T)(Object)clone;
         }
 
         static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
@@ -110,18 +110,13 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
-            if (!obj) return;
-            if (obj is GameObject go)
+            if (obj is GameObject go && go)
             {
                 EngineLoop.DestroyObject(go);
             }
-            else if (obj is Component component)
+            else if (obj is Component component && component)
             {
                 EngineLoop.DestroyComponent(component);
-            }
-            else
-            {
-                obj.destroyed = true;
             }
         }
 
@@ -236,7 +231,7 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
+        public Transform parent => parentTransform;
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];

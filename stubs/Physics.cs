@@ -141,7 +141,7 @@ namespace UnityEngine
         static readonly HashSet<(Collider, Collider)> triggerPairs = new HashSet<(Collider, Collider)>();
         static readonly HashSet<Rigidbody> touching = new HashSet<Rigidbody>();
 
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static Vector3 gravity => new Vector3(0f, -9.81f, 0f);
 
         static IEnumerable<T> Active<T>() where T : Component =>
             EngineLoop.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>()).Where(c => !c.destroyed).ToList();
@@ -229,14 +229,13 @@ namespace UnityEngine
             foreach (var joint in Active<Joint>())
             {
                 var own = joint.GetComponent<Rigidbody>();
-                if (own != null && joint.connectedBody && !own.isKinematic && bodies.Contains(joint.connectedBody)) joined[own] = joint;
+                var root = joint.connectedBody;
+                if (own != null && root && !own.isKinematic && !root.isKinematic && bodies.Contains(root)) joined[own] = joint;
             }
             foreach (var group in joined.GroupBy(j => j.Value.connectedBody))
             {
                 var members = group.Select(j => j.Key).Append(group.Key).ToList();
-                if (group.Key.isKinematic) members.Remove(group.Key);
-                var momentum = members.Aggregate(Vector3.zero, (sum, b) => sum + b.linearVelocity * b.mass);
-                var shared = group.Key.isKinematic ? group.Key.linearVelocity : momentum / members.Sum(b => b.mass);
+                var shared = members.Aggregate(Vector3.zero, (sum, b) => sum + b.linearVelocity * b.mass) / members.Sum(b => b.mass);
                 foreach (var body in members)
                 {
                     body.linearVelocity = shared;
@@ -340,7 +339,6 @@ namespace UnityEngine
         {
             triggerPairs.Clear();
             touching.Clear();
-            gravity = new Vector3(0f, -9.81f, 0f);
         }
     }
 }

@@ -2,7 +2,6 @@
 // Unity.Profiling): cameras, materials, renderers, meshes, particles, trails, volumes, visual
 // effects, fonts, textures, text assets and GUI text fields. Plain: nothing is drawn; each keeps
 // what is set on it, readable through Unity's own getters.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Unity.Collections;
@@ -109,10 +108,9 @@ namespace UnityEngine
             {
                 mesh.triangles = indices.ToArray().Select(i => (int)i).ToArray();
             }
-            data.Dispose();
         }
 
-        public struct MeshDataArray : IDisposable
+        public struct MeshDataArray
         {
             readonly MeshData[] meshes;
 
@@ -123,7 +121,6 @@ namespace UnityEngine
             }
 
             public MeshData this[int index] => meshes[index];
-            public void Dispose() { }
         }
 
         /// <summary>
