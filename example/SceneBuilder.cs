@@ -54,6 +54,16 @@ public static class SceneBuilder
         box.isTrigger = isTrigger;
     }
 
+    /// <summary>
+    /// A trigger box across the track, z metres ahead of the start.
+    /// </summary>
+    static GameObject Trigger(string name, float z)
+    {
+        var go = Make(name, new Vector3(0f, 1.5f, z));
+        Box(go, new Vector3(20f, 3f, 1f), true);
+        return go;
+    }
+
     static Material NewMaterial(string shader) => new Material(Shader.Find(shader));
     static AnimationCurve Flat(float value) => AnimationCurve.Constant(0f, 1f, value);
     static AK.Wwise.Event Sound(string name) => new AK.Wwise.Event { Name = name };
@@ -133,16 +143,14 @@ public static class SceneBuilder
         };
         foreach (var (name, z, guid, color) in goals)
         {
-            var goalObject = Make(name, new Vector3(0f, 1.5f, z));
-            Box(goalObject, new Vector3(20f, 3f, 1f), true);
+            var goalObject = Trigger(name, z);
             var checkpoint = goalObject.AddComponent<Checkpoint>();
             checkpoint.Trigger = goalObject.AddComponent<TriggerRelay>();
             goalObject.SetActive(true);
             level.goals.Add(new LevelGoal { finish = checkpoint, id = new SerializableGuid(new Guid(guid)), name = name, color = color });
         }
 
-        var markerObject = Make("Marker", new Vector3(0f, 1.5f, 9f));
-        Box(markerObject, new Vector3(20f, 3f, 1f), true);
+        var markerObject = Trigger("Marker", 9f);
         var marker = markerObject.AddComponent<ReplayMarker>();
         marker.replayAsset = new TextAsset(MarkerReplay());
         marker.markerId = new SerializableGuid(new Guid("3c4d5e6f-7081-4293-a4b5-c6d7e8f90a1b"));
@@ -150,8 +158,7 @@ public static class SceneBuilder
         markerObject.SetActive(true);
         level.markers.Add(marker);
 
-        var pingObject = Make("Ping", new Vector3(0f, 1.5f, 5f));
-        Box(pingObject, new Vector3(20f, 3f, 1f), true);
+        var pingObject = Trigger("Ping", 5f);
         level.pingDevices.Add(pingObject.AddComponent<PingDevice>());
         pingObject.SetActive(true);
 

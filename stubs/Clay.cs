@@ -190,17 +190,9 @@ namespace Clay_cs
         public string ToCSharpString() => length == 0 ? "" : Encoding.UTF8.GetString(chars, length);
     }
 
-    public unsafe struct Clay_String
-    {
-        public int length;
-        public byte* chars;
-
-        public string ToCSharpString() => length == 0 ? "" : Encoding.UTF8.GetString(chars, length);
-    }
-
     public struct Clay_ErrorData
     {
-        public Clay_String errorText;
+        public Clay_StringSlice errorText;
     }
 
     public enum Clay_RenderCommandType
@@ -393,8 +385,7 @@ namespace Clay_cs
         static void Error(string text)
         {
             var bytes = Encoding.UTF8.GetBytes(text);
-            var slice = Slice(Pin(bytes), bytes.Length);
-            errorHandler?.Invoke(new Clay_ErrorData { errorText = new Clay_String { length = slice.length, chars = slice.chars } });
+            errorHandler?.Invoke(new Clay_ErrorData { errorText = Slice(Pin(bytes), bytes.Length) });
         }
 
         public static Clay_RenderCommandArray EndLayout()
