@@ -1,8 +1,8 @@
 // Stand-in for the Clay UI layout library's C# bindings (Clay_cs), written from the calls that the
 // game makes. A small working layout: the element tree of a frame, sizing (fixed, fit, grow,
 // percent), padding, gaps, alignment and floating elements, render commands in tree order, ids,
-// and pointer queries against the last finished layout. Plain: no scrolling, clipping, text
-// wrapping or debug view.
+// pointer queries against the last finished layout, and a plain debug view. No scrolling,
+// clipping or text wrapping.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -293,6 +293,8 @@ namespace Clay_cs
         static System.Numerics.Vector2 pointer;
         static ClayMeasureTextDelegate measureText;
         static ClayErrorDelegate errorHandler;
+        static bool debugMode;
+        static readonly Dictionary<uint, string> names = new Dictionary<uint, string>();
 
         public static uint MinMemorySize() => 1024 * 1024;
 
@@ -303,6 +305,7 @@ namespace Clay_cs
             if (context == null) context = (Clay_Context*)NativeMemory.Alloc(1);
             Clay.errorHandler = errorHandler;
             dimensions = layoutDimensions;
+            debugMode = false;
             lastLayout = new Dictionary<uint, Clay_BoundingBox>();
             return context;
         }
@@ -310,7 +313,7 @@ namespace Clay_cs
         public static void SetCurrentContext(Clay_Context* newContext) { }
         public static void SetMeasureTextFunction(ClayMeasureTextDelegate measure) => measureText = measure;
         public static void ResetMeasureTextCache() { }
-        public static void SetDebugModeEnabled(bool enabled) { }
+        public static void SetDebugModeEnabled(bool enabled) => debugMode = enabled;
         public static void SetLayoutDimensions(Clay_Dimensions layoutDimensions) => dimensions = layoutDimensions;
         public static void SetPointerState(System.Numerics.Vector2 position, bool pointerDown) => pointer = position;
         public static void UpdateScrollContainers(bool enableDragScrolling, System.Numerics.Vector2 scrollDelta, float deltaTime) { }
@@ -322,7 +325,9 @@ namespace Clay_cs
         public static Clay_ElementId IdLocal(string name)
         {
             var parent = open.Count >= 2 ? open[open.Count - 2] : open.LastOrDefault();
-            return new Clay_ElementId { id = Hash(name, parent?.decl.id.id ?? 0) };
+            var id = Hash(name, parent?.decl.id.id ?? 0);
+            names[id] = name;
+            return new Clay_ElementId { id = id };
         }
 
         static uint Hash(string name, uint seed)
@@ -402,12 +407,47 @@ namespace Clay_cs
             var list = new List<Clay_RenderCommand>();
             lastLayout = new Dictionary<uint, Clay_BoundingBox>();
             foreach (var child in root.children) Emit(child, list);
+            if (debugMode) DebugView(root, list);
             commands = GC.AllocateArray<Clay_RenderCommand>(list.Count, pinned: true);
             list.CopyTo(commands);
             fixed (Clay_RenderCommand* first = commands)
             {
                 return new Clay_RenderCommandArray { length = commands.Length, internalArray = first };
             }
+        }
+
+        /// <summary>
+        /// A panel over the right edge of the screen with a line for each element of the frame's
+        /// tree, in tree order and indented by depth: the name its id was made from and its laid-out
+        /// size. Its commands carry no user data, so the game's selection passes them by.
+        /// </summary>
+        static void DebugView(Element root, List<Clay_RenderCommand> list)
+        {
+            const float width = 400f, lineHeight = 20f;
+            var panel = new Clay_RenderCommand
+            {
+                boundingBox = new Clay_BoundingBox { x = dimensions.width - width, width = width, height = dimensions.height },
+                commandType = Clay_RenderCommandType.CLAY_RENDER_COMMAND_TYPE_RECTANGLE,
+            };
+            panel.renderData.rectangle.backgroundColor = new Clay_Color(30f, 30f, 40f, 230f);
+            list.Add(panel);
+            float y = 0f;
+            void Line(Element e, int depth)
+            {
+                if (e.IsText) return;
+                var text = $"{new string(' ', 2 * depth)}{names.GetValueOrDefault(e.decl.id.id, e.decl.id.id.ToString())} {e.width:F0}x{e.height:F0}";
+                var bytes = Encoding.UTF8.GetBytes(text);
+                y += lineHeight;
+                var line = new Clay_RenderCommand
+                {
+                    boundingBox = new Clay_BoundingBox { x = panel.boundingBox.x + 8f, y = y, width = width - 16f, height = lineHeight },
+                    commandType = Clay_RenderCommandType.CLAY_RENDER_COMMAND_TYPE_TEXT,
+                };
+                line.renderData.text = new Clay_TextRenderData { stringContents = Slice(Pin(bytes), bytes.Length), textColor = new Clay_Color(255f, 255f, 255f), fontSize = 16 };
+                list.Add(line);
+                foreach (var child in e.children) Line(child, depth + 1);
+            }
+            foreach (var child in root.children) Line(child, 0);
         }
 
         public static Clay_RenderCommand* RenderCommandArrayGet(Clay_RenderCommandArray array, int index) =>

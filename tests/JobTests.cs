@@ -123,6 +123,8 @@ public class JobTests : GameTest
         var screen = Do("wait 1\nscreen");
         Assert.Equal(paused, Time.time);
         foreach (var text in new[] { "Continue", "Reset", "UI Debug", "Replay Debug", "Main Menu" }) Assert.Contains($"  {text}\n", screen);
+        Click("UI Debug");
+        Assert.Matches(@"  pausemenu \d+x\d+\n", Do("screen"));
 
         Click("Main Menu");
         Do("wait 1");
