@@ -387,11 +387,16 @@ namespace Clay_cs
             fixed (byte* chars = bytes) return new Clay_StringSlice { length = length, chars = chars };
         }
 
-        static void Error(string text)
+        /// <summary>
+        /// The text as UTF-8 that stays valid until the next BeginLayout.
+        /// </summary>
+        static Clay_StringSlice PinnedSlice(string text)
         {
             var bytes = Encoding.UTF8.GetBytes(text);
-            errorHandler?.Invoke(new Clay_ErrorData { errorText = Slice(Pin(bytes), bytes.Length) });
+            return Slice(Pin(bytes), bytes.Length);
         }
+
+        static void Error(string text) => errorHandler?.Invoke(new Clay_ErrorData { errorText = PinnedSlice(text) });
 
         public static Clay_RenderCommandArray EndLayout()
         {
@@ -436,14 +441,13 @@ namespace Clay_cs
             {
                 if (e.IsText) return;
                 var text = $"{new string(' ', 2 * depth)}{names.GetValueOrDefault(e.decl.id.id, e.decl.id.id.ToString())} {e.width:F0}x{e.height:F0}";
-                var bytes = Encoding.UTF8.GetBytes(text);
                 y += lineHeight;
                 var line = new Clay_RenderCommand
                 {
                     boundingBox = new Clay_BoundingBox { x = panel.boundingBox.x + 8f, y = y, width = width - 16f, height = lineHeight },
                     commandType = Clay_RenderCommandType.CLAY_RENDER_COMMAND_TYPE_TEXT,
                 };
-                line.renderData.text = new Clay_TextRenderData { stringContents = Slice(Pin(bytes), bytes.Length), textColor = new Clay_Color(255f, 255f, 255f), fontSize = 16 };
+                line.renderData.text = new Clay_TextRenderData { stringContents = PinnedSlice(text), textColor = new Clay_Color(255f, 255f, 255f), fontSize = 16 };
                 list.Add(line);
                 foreach (var child in e.children) Line(child, depth + 1);
             }
