@@ -20,10 +20,10 @@ public class ClayUI
 
     /// <summary>
     /// Fixed-size draw buffer. EndUpdate drops the whole frame when Clay returns more than
-    /// MAX_ELEMENTS commands, but a selection outline adds one extra entry, so the count can reach
+    /// MAX_ELEMENTS commands, and a selection outline adds one extra entry, so the buffer holds
     /// MAX_ELEMENTS + 1.
     /// </summary>
-    public UIElementData[] lastElements = new UIElementData[MAX_ELEMENTS];
+    public UIElementData[] lastElements = new UIElementData[MAX_ELEMENTS + 1];
     public int lastElementCount = 0;
 
     public Dictionary<uint, TextFieldData> textFields = new Dictionary<uint, TextFieldData>();
@@ -138,6 +138,7 @@ public class ClayUI
         // The disabled nesting count is reset each frame so an unbalanced StartDisabled does not
         // carry over.
         disabled = 0;
+        customTextData.Clear();
         inputClick.NewFrame();
         inputSubmit.NewFrame();
 

@@ -24,9 +24,9 @@ public struct GlobalSettings
     }
 
     /// <summary>
-    /// Volumes default to 1 when there is no file. A file that was read successfully replaces the
-    /// whole struct, so fields missing from it become 0. A read or parse failure keeps the
-    /// defaults.
+    /// Volumes default to 1 and vSyncCount to one frame when there is no file. A file that was
+    /// read successfully replaces the whole struct, so fields missing from it become 0. A read or
+    /// parse failure keeps the defaults.
     /// </summary>
     public static GlobalSettings Load()
     {
@@ -37,6 +37,7 @@ public struct GlobalSettings
         result.globalVolume = 1f;
         result.effectsVolume = 1f;
         result.musicVolume = 1f;
+        result.vSyncCount = 1;
         
         Debug.Log($"Loading settings from {path}");
 

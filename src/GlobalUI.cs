@@ -514,6 +514,10 @@ public class GlobalUI : MonoBehaviour {
 			// the player's row takes.
 			var beforeLen = (from x in levels where x.time < player.State.LastRunTime select x).Count();
 			var playerEntry = new LeaderboardEntry() { userName = lastFramePlayerName, time = player.State.LastRunTime, levelID = level.id, goalID = level.lastGoal.id, userSteamID = UserManagement.GetSteamID() };
+			// Once submitted, the run's stored entry is the player's row and is not listed again.
+			if (player.State.SubmittedScore) {
+				levels.RemoveAll(x => x.SamePlayer(playerEntry) && x.time == playerEntry.time);
+			}
 
 			int showMax = 10;
 

@@ -49,10 +49,9 @@ public class Level : MonoBehaviour {
             // With several finished goals this ends as the time of the last one in the list, not
             // the earliest.
             completionTime = goal.finish.FirstHitTime;
-            // The check uses FirstHitTime but stores LastHitTime, so lastGoal follows those values
-            // as written.
+            // lastGoal is the finished goal that was first hit most recently.
             if (goal.finish.FirstHitTime > lastCheckpointTime) {
-                lastCheckpointTime = goal.finish.LastHitTime;
+                lastCheckpointTime = goal.finish.FirstHitTime;
                 lastGoal = goal;
             }
         }

@@ -29,6 +29,7 @@ public partial struct MemoryArena {
     public void CopyFrom(MemoryArena other) {
         // Copies the whole other buffer; the destination must be at least as large.
         other.buffer.AsSpan().CopyTo(buffer.AsSpan());
+        currentSize = other.currentSize;
     }
 
     public ref T Allocate<T>() where T : struct {

@@ -1070,9 +1070,8 @@ public class Player : MonoBehaviour
                     {
                         dir = Vector3.Lerp(Body.transform.up, Vector3.up, 0.5f).normalized;
                     }
-                    // The strength curve is evaluated at the absolute time of the last jump input,
-                    // not at elapsed jump time.
-                    TrackedForce(Body, JumpForce * JumpStrengthCurve.Evaluate(State.LastJumpInput) * dir, ForceType.Jump, ForceMode.Acceleration);
+                    // The strength curve is evaluated at the time elapsed since the jump input.
+                    TrackedForce(Body, JumpForce * JumpStrengthCurve.Evaluate(Time.time - State.LastJumpInput) * dir, ForceType.Jump, ForceMode.Acceleration);
                 }
 
                 if (IsDucking)

@@ -54,8 +54,9 @@ public class Replay: System.IDisposable
 	public Replay(Replay other): this(other.MaxFrameCount)
 	{
 		// Cloned frames keep their arena offsets, which resolve correctly only once Memory holds
-		// the same contents.
+		// the same contents; the copy records on from the same frame.
 		Frames = (ReplayFrame[])other.Frames.Clone();
+		CurrentFrameIdx = other.CurrentFrameIdx;
 		Memory.CopyFrom(other.Memory);
 	}
 

@@ -178,6 +178,7 @@ public partial class ReplaySystem : SystemBase
 
 	protected override void OnDestroy()
 	{
+		internalReplayAlloc.Allocator.Dispose();
 		internalReplayAlloc.Dispose();
 	}
 }

@@ -117,6 +117,8 @@ namespace Unity.Collections
         public AllocatorManager.AllocatorHandle Handle => default;
 
         public void Initialize(int initialSizeInBytes) { }
+
+        public void Dispose() { }
     }
 
     public struct AllocatorHelper<T> : IDisposable where T : struct

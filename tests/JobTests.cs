@@ -39,7 +39,7 @@ public class JobTests : GameTest
 
         Click("Settings");
         Do($"mouse 800 {y}\npress Click");
-        Click("Off");
+        Click("One Frame (Default)");
         Click("Two Frames");
         Assert.Equal(2, QualitySettings.vSyncCount);
         Click("Save");
@@ -94,6 +94,7 @@ public class JobTests : GameTest
         Assert.True(player.CharacterAnimator.GetFloat("LeanL") + player.CharacterAnimator.GetFloat("LeanR") > 0f);
         Assert.True(Vector3.Dot(player.Body.linearVelocity, player.Body.transform.forward) < -2f);
 
+        player.JumpStrengthCurve = AnimationCurve.Linear(0f, 0.4f, 0.5f, 0f);
         Do("wait 0.2\nhold Jump\nwait 0.3");
         Assert.True(player.Body.position.y > 1.5f);
         Do("release Jump\nwait 3");
@@ -161,6 +162,7 @@ public class JobTests : GameTest
         Do("press Submit\ntype Alice\nwait 0.1");
         Click("Submit");
         Assert.Contains("\"userName\":\"Alice\"", File.ReadAllText("leaderboard.json"));
+        Assert.Single(Do("screen").Split('\n'), l => l.EndsWith("  Alice"));
 
         Click("Play Again");
         Assert.False(player.IsLevelCompleted);

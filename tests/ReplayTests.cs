@@ -51,6 +51,17 @@ public class ReplayTests : GameTest
     }
 
     [Fact]
+    public void ACopiedReplayRecordsOnWithoutOverwritingTheCopiedForces()
+    {
+        var replay = Recording(1f);
+        replay.GetFrameAt(0).Body.SetForce(ForceType.Jump, ref replay.Memory, Vector3.up);
+        var copy = new Replay(replay);
+        copy.StartFrame();
+        copy.GetCurrentFrame().Body.SetForce(ForceType.Jump, ref copy.Memory, Vector3.down);
+        Assert.True(copy.GetFrameAt(0).Body.GetForce(ForceType.Jump, ref copy.Memory) == Vector3.up);
+    }
+
+    [Fact]
     public void AFullArenaLogsOnceAndStopsMoving()
     {
         var arena = new MemoryArena(48);

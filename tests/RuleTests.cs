@@ -90,6 +90,12 @@ public class LevelTests : GameTest
         Do("wait 0.1");
         Assert.False(first.IsCompleted);
         Assert.False(level.isCompleted);
+
+        second.IsLocked = false;
+        Visit(first);
+        Visit(second);
+        Visit(first);
+        Assert.Same(level.goals[1], level.lastGoal);
     }
 }
 
@@ -106,6 +112,20 @@ public class UiTests : GameTest
         Assert.Equal(field.Key, ClayUI.instance.selectedID);
 
         Assert.Contains("selected: Submit", Do("press Submit\npress Navigate 0 -1\nscreen"));
+    }
+
+    [Fact]
+    public void AFrameOfTheMostCommandsStillOutlinesTheSelection()
+    {
+        var ui = ClayUI.instance;
+        Do("wait 0.2");
+        ui.selectedID = 0;
+        ui.StartUpdate();
+        ClayUI.Button("Pick");
+        for (int i = 0; i < 509; i++) new Box("fill" + i).BackgroundColor(Color.black).Build().Dispose();
+        ui.EndUpdate();
+        Assert.Equal(513, ui.lastElementCount);
+        Assert.Equal(Clay_RenderCommandType.CLAY_RENDER_COMMAND_TYPE_BORDER, ui.lastElements[1].commandType);
     }
 
     [Fact]
